@@ -1,0 +1,8 @@
+namespace DBStructureComparer {
+	public enum NonQueryResult {
+		NoAction,
+		Success,
+		Fail,
+		Changed
+	}
+}

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using Dial.Data.OleDatabases;
+using DBStructureComparer;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DBStructureComparer.Tests {
+	public class CompareTests {
+		private const string Customer = "CREATE TABLE [customer] ([id] INT, [name] VARCHAR(50), [price] DOUBLE, [active] BIT, CONSTRAINT pk_customer PRIMARY KEY ([id]))";
+		private const string Orders = "CREATE TABLE [orders] ([id] INT PRIMARY KEY, [customer] INT REFERENCES [customer] ([id]), [note] MEMO)";
+		private readonly string _folder = Path.Combine(Path.GetTempPath(), "DBStructureComparer.Tests", Guid.NewGuid().ToString());
+
+		// A SQLite file made through the stand-in, as the data layer makes a database.
+		private string Database(params string[] statements) {
+			Directory.CreateDirectory(this._folder);
+			string path = Path.Combine(this._folder, Guid.NewGuid() + ".db");
+			var con = new OleDatabaseConnection(path, "");
+			con.Open();
+			foreach (string sql in statements) {
+				using (var cmd = new OleDatabaseCommand(con.Reference, sql)) {
+					cmd.Execute();
+				}
+			}
+			con.Close();
+			return path;
+		}
+
+		private static object Scalar(string path, string sql) {
+			var con = new OleDatabaseConnection(path, "");
+			con.Open();
+			using (var cmd = new Mono.Data.Sqlite.SqliteCommand(sql, con.Reference)) {
+				object value = cmd.ExecuteScalar();
+				con.Close();
+				return value;
+			}
+		}
+
+		private static bool Logged(DBStructureCompare comparer, string text) {
+			return comparer.Log.Any(entry => entry.Key.Contains(text));
+		}
+
+		[Fact]
+		public void IdenticalDatabasesWithKeysAreIdentical() {
+			using (var comparer = new DBStructureCompare()) {
+				CompareResult result = comparer.Compare(Database(Customer, Orders), "", Database(Customer, Orders), "", false);
+				Assert.Equal(CompareResult.Identical | CompareResult.Success, result);
+				foreach (string found in new[] { "Table: customer Found!", "Table: orders Found!", "Field: [name] [VARCHAR(255)] Found!", "Field: [price] [DOUBLE] Found!", "Field: [active] [BIT] Found!", "Field: [note] [MEMO] Found!", "Relation: customer.id->orders.customer Found!" }) {
+					Assert.True(Logged(comparer, found), found);
+				}
+				Assert.False(Logged(comparer, "NOT FOUND!"));
+			}
+		}
+
+		[Fact]
+		public void MissingTableFieldAndRelationAreReportedAndNotAdded() {
+			string toCheck = Database("CREATE TABLE [customer] ([id] INT, [name] VARCHAR(50), [price] DOUBLE, CONSTRAINT pk_customer PRIMARY KEY ([id]))");
+			using (var comparer = new DBStructureCompare()) {
+				CompareResult result = comparer.Compare(Database(Customer, Orders), "", toCheck, "", false);
+				Assert.Equal(CompareResult.DifferentTables | CompareResult.DifferentFields | CompareResult.DifferentRelations | CompareResult.Success, result);
+				Assert.True(Logged(comparer, "Table: orders NOT FOUND!"));
+				Assert.True(Logged(comparer, "Field: [active] [BIT] NOT FOUND!"));
+				Assert.True(Logged(comparer, "Relation: customer.id->orders.customer NOT FOUND!"));
+			}
+			Assert.Equal(0L, Scalar(toCheck, "SELECT count(*) FROM sqlite_master WHERE name = 'orders'"));
+		}
+
+		[Fact]
+		public void TemplatesPrimaryKeyIsGivenToTheDatabaseToCheck() {
+			string toCheck = Database("CREATE TABLE [customer] ([id] INT, [name] VARCHAR(50), [price] DOUBLE, [active] BIT)", "INSERT INTO [customer] VALUES (1, 'Ann', 2.5, 1)");
+			using (var comparer = new DBStructureCompare()) {
+				Assert.Equal(CompareResult.Identical | CompareResult.Success, comparer.Compare(Database(Customer), "", toCheck, "", false));
+			}
+			Assert.Equal("id", Scalar(toCheck, "SELECT name FROM pragma_table_info('customer') WHERE pk = 1"));
+			Assert.Equal("Ann", Scalar(toCheck, "SELECT name FROM [customer] WHERE [id] = 1"));
+		}
+	}
+}
