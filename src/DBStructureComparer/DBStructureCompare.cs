@@ -295,7 +295,7 @@ namespace DBStructureComparer {
 						sb3.Append(fieldInTemplate.Name);
 						sb3.Append(" ");
 						sb3.Append(fieldInTemplate.DataType);
-            sb3.Append(" ");
+            sb3.Append(" DEFAULT ");
             sb3.Append(fieldInTemplate.Default);
             using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, sb3.ToString())) {
               ocmd.Execute();
@@ -629,6 +629,22 @@ namespace DBStructureComparer {
       bool openBefore = this._conToCheck.State == ConnectionState.Open;
       NonQueryResult result = NonQueryResult.NoAction;
       try {
+        if (!openBefore) {
+          this._conToCheck.Open();
+        }
+        // PKTable.PKColumn->FKTable.FKColumn, as GetAllRelations writes it; named as Access names a relationship
+        string[] ends = templateRelation.Split(new string[] { "->" }, StringSplitOptions.None);
+        string[] pk = ends[0].Split('.');
+        string[] fk = ends[1].Split('.');
+        string sql = string.Format("ALTER TABLE [{2}] ADD CONSTRAINT {0}{2} FOREIGN KEY ([{3}]) REFERENCES [{0}] ([{1}]);", pk[0], pk[1], fk[0], fk[1]);
+        using (OleDatabaseCommand cmd = new OleDatabaseCommand(this._conToCheck.Reference, sql)) {
+          cmd.Execute();
+        }
+        result = NonQueryResult.Success;
+      }
+      catch (Exception e) {
+        this._lastErrorMsg = e.Message;
+        result = NonQueryResult.Fail;
       }
       finally {
         this._conToCheck.Close();

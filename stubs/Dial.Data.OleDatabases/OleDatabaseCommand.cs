@@ -1,5 +1,5 @@
 // Stand-in for the maker's Dial.Data.OleDatabases.OleDatabaseCommand, which runs a statement on an Access database:
-// here on a SQLite file. The Jet forms that SQLite lacks (ALTER TABLE ... ADD CONSTRAINT, DROP CONSTRAINT) are carried out
+// here on a SQLite file. The Jet forms that SQLite lacks (ALTER TABLE ... ADD CONSTRAINT, DROP CONSTRAINT, ALTER COLUMN) are carried out
 // by rebuilding the table from its edited CREATE statement, as SQLite's documentation describes for such schema changes.
 using System;
 using System.Collections.Generic;
@@ -8,7 +8,7 @@ using Mono.Data.Sqlite;
 
 namespace Dial.Data.OleDatabases {
 	public class OleDatabaseCommand : IDisposable {
-		private static readonly Regex AlterTable = new Regex(@"^\s*ALTER\s+TABLE\s+\[(.+?)\]\s+(ADD|DROP)\s+CONSTRAINT\s+(.+?)\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+		private static readonly Regex AlterTable = new Regex(@"^\s*ALTER\s+TABLE\s+\[(.+?)\]\s+(ADD\s+CONSTRAINT|DROP\s+CONSTRAINT|ALTER\s+COLUMN)\s+(.+?)\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		private static readonly Regex ItemName = new Regex(@"^\s*(CONSTRAINT\s+)?(?:\[([^\]]+)\]|""([^""]+)""|`([^`]+)`|([^\s(]+))", RegexOptions.IgnoreCase);
 		private static readonly Regex UnnamedKey = new Regex(@"(^|\s+)PRIMARY\s+KEY(\s*\(.*\)|\s+ASC|\s+DESC|\s+AUTOINCREMENT)*", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		private SqliteCommand _command;
@@ -26,7 +26,7 @@ namespace Dial.Data.OleDatabases {
 		public void Execute() {
 			Match alter = AlterTable.Match(this._command.CommandText);
 			if (alter.Success) {
-				this.Rebuild(alter.Groups[1].Value, alter.Groups[2].Value.ToUpperInvariant(), alter.Groups[3].Value);
+				this.Rebuild(alter.Groups[1].Value, alter.Groups[2].Value.Split()[0].ToUpperInvariant(), alter.Groups[3].Value);
 			} else {
 				this._command.ExecuteNonQuery();
 			}
@@ -44,20 +44,23 @@ namespace Dial.Data.OleDatabases {
 			int close = create.LastIndexOf(')');
 			List<string> items = Split(create.Substring(open + 1, close - open - 1));
 			string name = NameOf(rest);
-			int index = items.FindIndex(i => ItemName.Match(i).Groups[1].Success && string.Equals(NameOf(i), name, StringComparison.OrdinalIgnoreCase));
+			bool constraint = action != "ALTER";
+			int index = items.FindIndex(i => ItemName.Match(i).Groups[1].Success == constraint && string.Equals(NameOf(i), name, StringComparison.OrdinalIgnoreCase));
 			if (action == "ADD") {
 				if (Regex.IsMatch(rest, @"^\S+\s+PRIMARY\s+KEY", RegexOptions.IgnoreCase) && OleDbSchema.Rows(con, "PRAGMA table_info([" + table + "])").Exists(c => Convert.ToInt64(c[5]) > 0)) {
 					throw new InvalidOperationException("Table " + table + " already has a primary key");
 				}
 				items.Add("CONSTRAINT " + rest);
+			} else if (index >= 0 && !constraint) {
+				items[index] = rest;
 			} else if (index >= 0) {
 				items.RemoveAt(index);
-			} else if (string.Equals(name, "PrimaryKey", StringComparison.OrdinalIgnoreCase) && (index = items.FindIndex(i => !ItemName.Match(i).Groups[1].Success && UnnamedKey.IsMatch(i))) >= 0) {
+			} else if (constraint && string.Equals(name, "PrimaryKey", StringComparison.OrdinalIgnoreCase) && (index = items.FindIndex(i => !ItemName.Match(i).Groups[1].Success && UnnamedKey.IsMatch(i))) >= 0) {
 				// a key declared without a name, reported under Access's default name
 				items[index] = UnnamedKey.Replace(items[index], "");
 				items.RemoveAll(i => i.Trim().Length == 0);
 			} else {
-				throw new InvalidOperationException("No constraint " + name + " on table " + table);
+				throw new InvalidOperationException((constraint ? "No constraint " : "No column ") + name + " on table " + table);
 			}
 			string rebuilt = "Rebuild_" + table;
 			using (SqliteTransaction transaction = con.BeginTransaction()) {

@@ -76,5 +76,34 @@ namespace DBStructureComparer.Tests {
 			Assert.Equal("id", Scalar(toCheck, "SELECT name FROM pragma_table_info('customer') WHERE pk = 1"));
 			Assert.Equal("Ann", Scalar(toCheck, "SELECT name FROM [customer] WHERE [id] = 1"));
 		}
+
+		[Fact]
+		public void AddingMissingItemsMakesTheDatabaseToCheckLikeTheTemplate() {
+			string template = Database(Customer, Orders);
+			string toCheck = Database("CREATE TABLE [customer] ([id] INT, [name] VARCHAR(50), [price] VARCHAR(50))", "INSERT INTO [customer] VALUES (1, 'Ann', '2.5')", "INSERT INTO [customer] VALUES (2, 'Bob', '4')");
+			using (var comparer = new DBStructureCompare()) {
+				CompareResult result = comparer.Compare(template, "", toCheck, "", true);
+				Assert.Equal(CompareResult.DifferentTables | CompareResult.DifferentFields | CompareResult.DifferentRelations | CompareResult.CreatedTables | CompareResult.CreatedFields | CompareResult.CreatedRelations | CompareResult.Success, result);
+				Assert.True(Logged(comparer, "Table created: orders"));
+				Assert.True(Logged(comparer, "Field created: [active] [BIT]"));
+				Assert.True(Logged(comparer, "Field datatype changed: [price] [DOUBLE]"));
+				Assert.True(Logged(comparer, "Relation created: customer.id->orders.customer"));
+			}
+			Assert.Equal(6.5, Scalar(toCheck, "SELECT sum([price]) FROM [customer] WHERE [active] = 0 AND [name] IN ('Ann', 'Bob')"));
+			using (var comparer = new DBStructureCompare()) {
+				Assert.Equal(CompareResult.Identical | CompareResult.Success, comparer.Compare(template, "", toCheck, "", true));
+				Assert.False(Logged(comparer, "NOT FOUND!"));
+			}
+		}
+
+		[Fact]
+		public void RowsThatBreakTheTemplatesKeyFailTheCompareUnchanged() {
+			string toCheck = Database("CREATE TABLE [customer] ([id] INT, [name] VARCHAR(50), [price] DOUBLE, [active] BIT)", "INSERT INTO [customer] VALUES (1, 'Ann', 2.5, 1)", "INSERT INTO [customer] VALUES (1, 'Bob', 4, 0)");
+			using (var comparer = new DBStructureCompare()) {
+				Assert.Equal(CompareResult.ErrorDuringFieldCompare | CompareResult.Fail, comparer.Compare(Database(Customer), "", toCheck, "", true));
+			}
+			Assert.Equal("Ann,Bob", Scalar(toCheck, "SELECT group_concat([name]) FROM [customer] WHERE [id] = 1"));
+			Assert.Equal(0L, Scalar(toCheck, "SELECT count(*) FROM pragma_table_info('customer') WHERE pk > 0"));
+		}
 	}
 }
