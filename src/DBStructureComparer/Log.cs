@@ -91,8 +91,9 @@ namespace DBStructureComparer {
 				if(Directory.Exists(Path.GetDirectoryName(path))){
 					RichTextBox rtb = new RichTextBox();
 					foreach(var item in this){
+						int start = rtb.TextLength;
 						rtb.AppendText(item.Key+"\n");
-						rtb.Find(item.Key, RichTextBoxFinds.Reverse);
+						rtb.Select(start, item.Key.Length);
 						rtb.SelectionColor = item.Value;
 					}
 					rtb.SaveFile(dest);

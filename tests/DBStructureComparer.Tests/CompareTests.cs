@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Dial.Data.OleDatabases;
 using DBStructureComparer;
 using Xunit;
@@ -8,7 +9,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DBStructureComparer.Tests {
-	public class CompareTests {
+	public class CompareTests : IDisposable {
 		private const string Customer = "CREATE TABLE [customer] ([id] INT, [name] VARCHAR(50), [price] DOUBLE, [active] BIT, CONSTRAINT pk_customer PRIMARY KEY ([id]))";
 		private const string Orders = "CREATE TABLE [orders] ([id] INT PRIMARY KEY, [customer] INT REFERENCES [customer] ([id]), [note] MEMO)";
 		private readonly string _folder = Path.Combine(Path.GetTempPath(), "DBStructureComparer.Tests", Guid.NewGuid().ToString());
@@ -26,6 +27,12 @@ namespace DBStructureComparer.Tests {
 			}
 			con.Close();
 			return path;
+		}
+
+		public void Dispose() {
+			if (Directory.Exists(this._folder)) {
+				Directory.Delete(this._folder, true);
+			}
 		}
 
 		private static object Scalar(string path, string sql) {
@@ -104,6 +111,36 @@ namespace DBStructureComparer.Tests {
 			}
 			Assert.Equal("Ann,Bob", Scalar(toCheck, "SELECT group_concat([name]) FROM [customer] WHERE [id] = 1"));
 			Assert.Equal(0L, Scalar(toCheck, "SELECT count(*) FROM pragma_table_info('customer') WHERE pk > 0"));
+		}
+
+		// The colour of the RTF's \cfN before the text, from its \colortbl.
+		private static string ColourBefore(string rtf, string text) {
+			string before = rtf.Substring(0, rtf.IndexOf(text));
+			int index = Regex.Matches(before, @"\\cf(\d+)").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).LastOrDefault();
+			return Regex.Match(rtf, @"\{\\colortbl\s*(.*?)\}").Groups[1].Value.Split(';')[index];
+		}
+
+		[Fact]
+		public void SavedLogKeepsEachLinesColour() {
+			string toCheck = Database("CREATE TABLE [customer] ([id] INT, [name] VARCHAR(50), [price] DOUBLE, [active] BIT, CONSTRAINT pk_customer PRIMARY KEY ([id]))");
+			using (var comparer = new DBStructureCompare()) {
+				comparer.Compare(Database(Customer, Orders), "", toCheck, "", false);
+				string path = Path.Combine(this._folder, "log.rtf");
+				Assert.True(comparer.SaveLog(ref path, false));
+				string rtf = File.ReadAllText(path);
+				Assert.Equal("\\red255\\green0\\blue0", ColourBefore(rtf, "Table: orders NOT FOUND!"));
+				Assert.Equal("\\red0\\green128\\blue0", ColourBefore(rtf, "Table: customer Found!"));
+				Assert.Equal("\\red0\\green0\\blue0", ColourBefore(rtf, "Number of Tables in Template DB: 2"));
+
+				string second = path;
+				Assert.True(comparer.SaveLog(ref second, false));
+				Assert.Equal(Path.Combine(this._folder, "log1.rtf"), second);
+				Assert.Equal(rtf, File.ReadAllText(path));
+
+				string text = Path.Combine(this._folder, "log.txt");
+				Assert.True(comparer.SaveLog(ref text, true));
+				Assert.Contains("    Table: orders NOT FOUND!", File.ReadAllLines(text));
+			}
 		}
 	}
 }
