@@ -27,8 +27,12 @@ namespace DBStructureComparer {
 		public Log Log { get; private set; }
 		
 		public void Dispose() {
-			_conTemplate.Close();
-			_conToCheck.Close();
+			if (_conTemplate != null) {
+				_conTemplate.Close();
+			}
+			if (_conToCheck != null) {
+				_conToCheck.Close();
+			}
 		}
 		
 		public CompareResult Compare(string pathTemplate, string passTemplate, string pathToCheck, string passToCheck, bool addMissingItems) {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using Dial.Data.OleDatabases;
 using DBStructureComparer;
 using Xunit;
@@ -141,6 +142,22 @@ namespace DBStructureComparer.Tests {
 				Assert.True(comparer.SaveLog(ref text, true));
 				Assert.Contains("    Table: orders NOT FOUND!", File.ReadAllLines(text));
 			}
+		}
+
+		[Fact]
+		public void FailedConnectionIsReportedAndTheComparerStillDisposes() {
+			// Compare shows a modal message box: a timer on this thread closes it.
+			var timer = new Timer { Interval = 200 };
+			timer.Tick += (sender, e) => {
+				foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) {
+					form.Close();
+				}
+			};
+			timer.Start();
+			var comparer = new DBStructureCompare();
+			Assert.Equal(CompareResult.ErrorDuringConnection, comparer.Compare(Path.Combine(this._folder, "missing.db"), "", Database(Customer), "", false));
+			timer.Stop();
+			comparer.Dispose();
 		}
 	}
 }
