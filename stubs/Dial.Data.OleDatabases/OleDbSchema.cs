@@ -35,7 +35,7 @@ namespace Dial.Data.OleDatabases {
 			foreach (string name in columns) {
 				dt.Columns.Add(name, name == "DATA_TYPE" ? typeof(int) : name == "ORDINAL_POSITION" || name == "CHARACTER_MAXIMUM_LENGTH" ? typeof(long) : typeof(string));
 			}
-			foreach (object[] table in Rows(con, "SELECT name, sql FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%'")) {
+			foreach (object[] table in Rows(con, "SELECT name, sql FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\'")) {
 				string tableName = (string)table[0];
 				if (schema == OleDbSchemaGuid.Tables) {
 					dt.Rows.Add(tableName, "TABLE");
