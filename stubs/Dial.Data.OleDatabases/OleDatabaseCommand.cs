@@ -3,6 +3,7 @@
 // by rebuilding the table from its edited CREATE statement, as SQLite's documentation describes for such schema changes.
 using System;
 using System.Collections.Generic;
+using System.Data.OleDb;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
@@ -47,7 +48,7 @@ namespace Dial.Data.OleDatabases {
 			bool constraint = action != "ALTER";
 			int index = items.FindIndex(i => ItemName.Match(i).Groups[1].Success == constraint && string.Equals(NameOf(i), name, StringComparison.OrdinalIgnoreCase));
 			if (action == "ADD") {
-				if (Regex.IsMatch(rest, @"^\S+\s+PRIMARY\s+KEY", RegexOptions.IgnoreCase) && OleDbSchema.Rows(con, "PRAGMA table_info([" + table + "])").Exists(c => Convert.ToInt64(c[5]) > 0)) {
+				if (Regex.IsMatch(rest, @"^\S+\s+PRIMARY\s+KEY", RegexOptions.IgnoreCase) && con.GetOleDbSchemaTable(OleDbSchemaGuid.Primary_Keys, new object[] { null, null, table }).Rows.Count > 0) {
 					throw new InvalidOperationException("Table " + table + " already has a primary key");
 				}
 				items.Add("CONSTRAINT " + rest);
