@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace DBStructureComparer {
    
@@ -63,7 +64,7 @@ namespace DBStructureComparer {
 			this.Log.AddPlain(hlpSB.ToString());
 			result |=this.CheckTables(addMissingItems,true);
 			result |= this.CheckRelations(addMissingItems);
-			if ((result & CompareResult.DifferentFields) != CompareResult.DifferentFields && (result & CompareResult.DifferentTables)!= CompareResult.DifferentTables && (int)result < 0x80000) {
+			if ((result & CompareResult.DifferentFields) != CompareResult.DifferentFields && (result & CompareResult.DifferentTables)!= CompareResult.DifferentTables && (result & CompareResult.DifferentRelations) != CompareResult.DifferentRelations && (int)result < 0x80000) {
 				result |= CompareResult.Identical;
 			}
       if ((int)result >= 0x80000) {
@@ -235,7 +236,7 @@ namespace DBStructureComparer {
 					}
 				}
 				bool dropExisting = fieldsToCheck.Any(f => f.IndexName.Equals(pkName));
-				if (keyFields.Count > 0) {
+				if (createMissing && keyFields.Count > 0) {
 					StringBuilder createKey_SQL_Drop = new StringBuilder();
 					createKey_SQL_Drop.Append("ALTER TABLE [");
 					createKey_SQL_Drop.Append(tableName);
@@ -285,8 +286,8 @@ namespace DBStructureComparer {
 						sb2.Append(fieldInTemplate.Name);
 						sb2.Append(" ");
 						sb2.Append(fieldInTemplate.DataType);
-						sb2.Append(" DEFAULT ");
-						sb2.Append(fieldInTemplate.Default);
+						sb2.Append(fieldInTemplate.Default.ToString().Length > 0 ? " DEFAULT " : "");
+						sb2.Append(Convert.ToString(fieldInTemplate.Default, CultureInfo.InvariantCulture));
             using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, sb2.ToString())) {
               ocmd.Execute();
             }
@@ -299,8 +300,8 @@ namespace DBStructureComparer {
 						sb3.Append(fieldInTemplate.Name);
 						sb3.Append(" ");
 						sb3.Append(fieldInTemplate.DataType);
-            sb3.Append(" DEFAULT ");
-            sb3.Append(fieldInTemplate.Default);
+            sb3.Append(fieldInTemplate.Default.ToString().Length > 0 ? " DEFAULT " : "");
+            sb3.Append(Convert.ToString(fieldInTemplate.Default, CultureInfo.InvariantCulture));
             using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, sb3.ToString())) {
               ocmd.Execute();
               result = NonQueryResult.Changed;
@@ -308,7 +309,7 @@ namespace DBStructureComparer {
 					}
 					string updateQuery = string.Format("UPDATE [{0}] SET {1}=[NewContent:] WHERE {1} IS NULL",tableName,fieldInTemplate.Name);
 					var up_cmd = new OleDatabaseCommandParameterCollection<OleDatabaseCommandParameter>();
-					up_cmd.Add(new OleDatabaseCommandParameter("[NewContent:]", fieldInTemplate.OleDbType, fieldInTemplate.Default));
+					up_cmd.Add(new OleDatabaseCommandParameter("[NewContent:]", fieldInTemplate.OleDbType, fieldInTemplate.OleDbType == OleDbType.WChar ? fieldInTemplate.Default.ToString().Trim('"') : fieldInTemplate.Default));
 					using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, updateQuery, up_cmd)) {
 						try {
 							ocmd.Execute(); // not importand if execution works  or not, the content is only fixed for updating existing records
@@ -401,7 +402,7 @@ namespace DBStructureComparer {
 							if (string.IsNullOrWhiteSpace(defa) || defa == "Null") {
 								dValue = 0d;
 							} else {
-								dValue = double.Parse(defa);
+								dValue = double.Parse(defa, CultureInfo.InvariantCulture);
 							}
 							t = "DOUBLE";
 							break;
@@ -590,7 +591,6 @@ namespace DBStructureComparer {
         this.Log.AddPlain("    Number of Relations in DB to check: " + relationsToBeChecked.Count);
         foreach (string tRelation in templateRelations) {
           if (relationsToBeChecked.Contains(tRelation)) {
-            result |= CompareResult.Identical;
             this.Log.Add("Relation: " + tRelation + " Found!",false);
           }
           else {

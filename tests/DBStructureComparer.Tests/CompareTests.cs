@@ -76,10 +76,22 @@ namespace DBStructureComparer.Tests {
 		}
 
 		[Fact]
-		public void TemplatesPrimaryKeyIsGivenToTheDatabaseToCheck() {
+		public void RelationsCountForIdentical() {
+			using (var comparer = new DBStructureCompare()) {
+				string toCheck = Database("CREATE TABLE [customer] ([id] INT, [name] VARCHAR(50), [price] DOUBLE, CONSTRAINT pk_customer PRIMARY KEY ([id]))", Orders);
+				Assert.Equal(CompareResult.DifferentFields | CompareResult.Success, comparer.Compare(Database(Customer, Orders), "", toCheck, "", false));
+				toCheck = Database(Customer, "CREATE TABLE [orders] ([id] INT PRIMARY KEY, [customer] INT, [note] MEMO)");
+				Assert.Equal(CompareResult.DifferentRelations | CompareResult.Success, comparer.Compare(Database(Customer, Orders), "", toCheck, "", false));
+			}
+		}
+
+		[Fact]
+		public void TemplatesPrimaryKeyIsGivenOnlyWhenAdding() {
 			string toCheck = Database("CREATE TABLE [customer] ([id] INT, [name] VARCHAR(50), [price] DOUBLE, [active] BIT)", "INSERT INTO [customer] VALUES (1, 'Ann', 2.5, 1)");
 			using (var comparer = new DBStructureCompare()) {
 				Assert.Equal(CompareResult.Identical | CompareResult.Success, comparer.Compare(Database(Customer), "", toCheck, "", false));
+				Assert.Equal(0L, Scalar(toCheck, "SELECT count(*) FROM pragma_table_info('customer') WHERE pk > 0"));
+				Assert.Equal(CompareResult.Identical | CompareResult.Success, comparer.Compare(Database(Customer), "", toCheck, "", true));
 			}
 			Assert.Equal("id", Scalar(toCheck, "SELECT name FROM pragma_table_info('customer') WHERE pk = 1"));
 			Assert.Equal("Ann", Scalar(toCheck, "SELECT name FROM [customer] WHERE [id] = 1"));
@@ -102,6 +114,24 @@ namespace DBStructureComparer.Tests {
 				Assert.Equal(CompareResult.Identical | CompareResult.Success, comparer.Compare(template, "", toCheck, "", true));
 				Assert.False(Logged(comparer, "NOT FOUND!"));
 			}
+		}
+
+		[Fact]
+		public void AddedFieldsTakeTheTemplatesDefaults() {
+			string template = Database("CREATE TABLE [customer] ([id] INT, [name] VARCHAR(50), [price] DOUBLE DEFAULT 2.5, [day] Date)");
+			string toCheck = Database("CREATE TABLE [customer] ([id] INT, [name] INT)", "INSERT INTO [customer] VALUES (1, NULL)");
+			var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try {
+				using (var comparer = new DBStructureCompare()) {
+					Assert.Equal(CompareResult.DifferentFields | CompareResult.CreatedFields | CompareResult.Success, comparer.Compare(template, "", toCheck, "", true));
+					Assert.Equal(CompareResult.Identical | CompareResult.Success, comparer.Compare(template, "", toCheck, "", true));
+				}
+			}
+			finally {
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+			}
+			Assert.Equal("|2.5|1", Scalar(toCheck, "SELECT [name] || '|' || [price] || '|' || ([day] IS NULL) FROM [customer]"));
 		}
 
 		[Fact]
