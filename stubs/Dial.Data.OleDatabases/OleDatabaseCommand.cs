@@ -3,6 +3,7 @@
 // by rebuilding the table from its edited CREATE statement, as SQLite's documentation describes for such schema changes.
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.OleDb;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
@@ -12,28 +13,27 @@ namespace Dial.Data.OleDatabases {
 		private static readonly Regex AlterTable = new Regex(@"^\s*ALTER\s+TABLE\s+\[(.+?)\]\s+(ADD\s+CONSTRAINT|DROP\s+CONSTRAINT|ALTER\s+COLUMN)\s+(.+?)\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		private static readonly Regex ItemName = new Regex(@"^\s*(CONSTRAINT\s+)?(?:\[([^\]]+)\]|""([^""]+)""|`([^`]+)`|([^\s(]+))", RegexOptions.IgnoreCase);
 		private static readonly Regex UnnamedKey = new Regex(@"(^|\s+)PRIMARY\s+KEY(\s*\(.*\)|\s+ASC|\s+DESC|\s+AUTOINCREMENT)*", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-		// the CLR type that the OLE DB provider converts a parameter's value to when the command runs
-		private static readonly Dictionary<OleDbType, Type> ValueTypes = new Dictionary<OleDbType, Type> {
-			{ OleDbType.Integer, typeof(int) }, { OleDbType.Double, typeof(double) }, { OleDbType.Boolean, typeof(bool) }, { OleDbType.WChar, typeof(string) }, { OleDbType.Date, typeof(DateTime) }, { OleDbType.Currency, typeof(decimal) }
+		// the DbType of each OLE DB type: SQLite converts a parameter's value to it when the command runs, as the OLE DB provider does
+		private static readonly Dictionary<OleDbType, DbType> ValueTypes = new Dictionary<OleDbType, DbType> {
+			{ OleDbType.Integer, DbType.Int32 }, { OleDbType.Double, DbType.Double }, { OleDbType.Boolean, DbType.Boolean }, { OleDbType.WChar, DbType.String }, { OleDbType.Date, DbType.DateTime }, { OleDbType.Currency, DbType.Currency }
 		};
 		private SqliteCommand _command;
-		private OleDatabaseCommandParameterCollection<OleDatabaseCommandParameter> _parameters;
 
 		public OleDatabaseCommand(SqliteConnection reference, string sql) : this(reference, sql, new OleDatabaseCommandParameterCollection<OleDatabaseCommandParameter>()) {
 		}
 		public OleDatabaseCommand(SqliteConnection reference, string sql, OleDatabaseCommandParameterCollection<OleDatabaseCommandParameter> parameters) {
 			this._command = new SqliteCommand(sql, reference);
-			this._parameters = parameters;
 			for (int i = 0; i < parameters.Count; i++) {
 				this._command.CommandText = this._command.CommandText.Replace(parameters[i].Name, "@p" + i);
+				SqliteParameter parameter = this._command.Parameters.AddWithValue("@p" + i, parameters[i].Value);
+				DbType valueType;
+				if (ValueTypes.TryGetValue(parameters[i].Type, out valueType)) {
+					parameter.DbType = valueType;
+				}
 			}
 		}
 
 		public void Execute() {
-			for (int i = 0; i < this._parameters.Count; i++) {
-				Type valueType;
-				this._command.Parameters.AddWithValue("@p" + i, ValueTypes.TryGetValue(this._parameters[i].Type, out valueType) ? Convert.ChangeType(this._parameters[i].Value, valueType) : this._parameters[i].Value);
-			}
 			Match alter = AlterTable.Match(this._command.CommandText);
 			if (alter.Success) {
 				this.Rebuild(alter.Groups[1].Value, alter.Groups[2].Value.Split()[0].ToUpperInvariant(), alter.Groups[3].Value);
