@@ -163,8 +163,8 @@ namespace DBStructureComparer {
 						}
 					}
 					sb.Append(" );");
-					using (OleDatabaseCommand Query3 = new OleDatabaseCommand(this._conToCheck.Reference, sb.ToString())) {
-						Query3.Execute();
+					using (OleDatabaseCommand cmd = new OleDatabaseCommand(this._conToCheck.Reference, sb.ToString())) {
+						cmd.Execute();
 					}
 					result = NonQueryResult.Success;
 				}
@@ -252,12 +252,12 @@ namespace DBStructureComparer {
 					createKey_SQL.Append(string.Join(", ", keyFields));
 					createKey_SQL.Append(");");
 					if (dropExisting) {
-						using (OleDatabaseCommand Query4_Drop = new OleDatabaseCommand(_conToCheck.Reference, createKey_SQL_Drop.ToString())) {
-							  Query4_Drop.Execute();
+						using (OleDatabaseCommand dropCmd = new OleDatabaseCommand(_conToCheck.Reference, createKey_SQL_Drop.ToString())) {
+							  dropCmd.Execute();
 						}
 					}
-					using (OleDatabaseCommand Query4 = new OleDatabaseCommand(this._conToCheck.Reference,createKey_SQL.ToString())) {
-						Query4.Execute();
+					using (OleDatabaseCommand createCmd = new OleDatabaseCommand(this._conToCheck.Reference,createKey_SQL.ToString())) {
+						createCmd.Execute();
 					}
 				}
 			}
