@@ -280,37 +280,37 @@ namespace DBStructureComparer {
 				}
 				if (this._conToCheck.State == ConnectionState.Open) {
 					try {
-            StringBuilder sb2 = new StringBuilder("ALTER TABLE [");
-            sb2.Append(tableName);
-						sb2.Append("] ADD ");
-						sb2.Append(fieldInTemplate.Name);
-						sb2.Append(" ");
-						sb2.Append(fieldInTemplate.DataType);
-						sb2.Append(fieldInTemplate.Default.ToString().Length > 0 ? " DEFAULT " : "");
-						sb2.Append(Convert.ToString(fieldInTemplate.Default, CultureInfo.InvariantCulture));
-            using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, sb2.ToString())) {
+            StringBuilder addSql = new StringBuilder("ALTER TABLE [");
+            addSql.Append(tableName);
+						addSql.Append("] ADD ");
+						addSql.Append(fieldInTemplate.Name);
+						addSql.Append(" ");
+						addSql.Append(fieldInTemplate.DataType);
+						addSql.Append(fieldInTemplate.Default.ToString().Length > 0 ? " DEFAULT " : "");
+						addSql.Append(Convert.ToString(fieldInTemplate.Default, CultureInfo.InvariantCulture));
+            using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, addSql.ToString())) {
               ocmd.Execute();
             }
 						result = NonQueryResult.Success;
 					}
 					catch {
-						StringBuilder sb3 = new StringBuilder("ALTER TABLE [");
-						sb3.Append(tableName);
-						sb3.Append("] ALTER COLUMN ");
-						sb3.Append(fieldInTemplate.Name);
-						sb3.Append(" ");
-						sb3.Append(fieldInTemplate.DataType);
-            sb3.Append(fieldInTemplate.Default.ToString().Length > 0 ? " DEFAULT " : "");
-            sb3.Append(Convert.ToString(fieldInTemplate.Default, CultureInfo.InvariantCulture));
-            using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, sb3.ToString())) {
+						StringBuilder alterSql = new StringBuilder("ALTER TABLE [");
+						alterSql.Append(tableName);
+						alterSql.Append("] ALTER COLUMN ");
+						alterSql.Append(fieldInTemplate.Name);
+						alterSql.Append(" ");
+						alterSql.Append(fieldInTemplate.DataType);
+            alterSql.Append(fieldInTemplate.Default.ToString().Length > 0 ? " DEFAULT " : "");
+            alterSql.Append(Convert.ToString(fieldInTemplate.Default, CultureInfo.InvariantCulture));
+            using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, alterSql.ToString())) {
               ocmd.Execute();
               result = NonQueryResult.Changed;
             }
 					}
 					string updateQuery = string.Format("UPDATE [{0}] SET {1}=[NewContent:] WHERE {1} IS NULL",tableName,fieldInTemplate.Name);
-					var up_cmd = new OleDatabaseCommandParameterCollection<OleDatabaseCommandParameter>();
-					up_cmd.Add(new OleDatabaseCommandParameter("[NewContent:]", fieldInTemplate.OleDbType, fieldInTemplate.OleDbType == OleDbType.WChar ? fieldInTemplate.Default.ToString().Trim('"') : fieldInTemplate.Default));
-					using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, updateQuery, up_cmd)) {
+					var parameters = new OleDatabaseCommandParameterCollection<OleDatabaseCommandParameter>();
+					parameters.Add(new OleDatabaseCommandParameter("[NewContent:]", fieldInTemplate.OleDbType, fieldInTemplate.OleDbType == OleDbType.WChar ? fieldInTemplate.Default.ToString().Trim('"') : fieldInTemplate.Default));
+					using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, updateQuery, parameters)) {
 						try {
 							ocmd.Execute(); // not importand if execution works  or not, the content is only fixed for updating existing records
 						}
