@@ -279,6 +279,7 @@ namespace DBStructureComparer {
 					this._conToCheck.Open();
 				}
 				if (this._conToCheck.State == ConnectionState.Open) {
+					string defaultClause = fieldInTemplate.Default.ToString().Length > 0 ? " DEFAULT " + Convert.ToString(fieldInTemplate.Default, CultureInfo.InvariantCulture) : "";
 					try {
             StringBuilder addSql = new StringBuilder("ALTER TABLE [");
             addSql.Append(tableName);
@@ -286,8 +287,7 @@ namespace DBStructureComparer {
 						addSql.Append(fieldInTemplate.Name);
 						addSql.Append(" ");
 						addSql.Append(fieldInTemplate.DataType);
-						addSql.Append(fieldInTemplate.Default.ToString().Length > 0 ? " DEFAULT " : "");
-						addSql.Append(Convert.ToString(fieldInTemplate.Default, CultureInfo.InvariantCulture));
+						addSql.Append(defaultClause);
             using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, addSql.ToString())) {
               ocmd.Execute();
             }
@@ -300,8 +300,7 @@ namespace DBStructureComparer {
 						alterSql.Append(fieldInTemplate.Name);
 						alterSql.Append(" ");
 						alterSql.Append(fieldInTemplate.DataType);
-            alterSql.Append(fieldInTemplate.Default.ToString().Length > 0 ? " DEFAULT " : "");
-            alterSql.Append(Convert.ToString(fieldInTemplate.Default, CultureInfo.InvariantCulture));
+            alterSql.Append(defaultClause);
             using (OleDatabaseCommand ocmd = new OleDatabaseCommand(this._conToCheck.Reference, alterSql.ToString())) {
               ocmd.Execute();
               result = NonQueryResult.Changed;
